@@ -10,13 +10,6 @@ using Xunit;
 
 public class ArchiverTests
 {
-    static string NewFolder()
-    {
-        string path = Path.Combine(Path.GetTempPath(), "allavan-test-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(path);
-        return path;
-    }
-
     static string Create(string target, string extension, IList<string> sources, string password = null, int volumeMiB = 0)
     {
         return Archives.Create(target, extension, sources, password, 5, CancellationToken.None, null, volumeMiB);
@@ -46,7 +39,7 @@ public class ArchiverTests
     [Fact]
     public void CreatesZipAndCompressedTarFromAFolderAndAFile()
     {
-        string folder = NewFolder(); var sources = Sources(folder);
+        string folder = Temp.NewFolder(); var sources = Sources(folder);
         string zip = Path.Combine(folder, "x.zip");
         Assert.Equal(zip, Create(zip, ".zip", sources));
         using (var archive = ZipFile.OpenRead(zip))
@@ -63,7 +56,7 @@ public class ArchiverTests
     [Fact]
     public void SplitZipGoesIntoAPartsFolderAndReturnsTheFirstVolume()
     {
-        string folder = NewFolder(), data = Path.Combine(folder, "random.bin");
+        string folder = Temp.NewFolder(), data = Path.Combine(folder, "random.bin");
         var bytes = new byte[1536 * 1024]; new Random(7).NextBytes(bytes); File.WriteAllBytes(data, bytes);
         string first = Create(Path.Combine(folder, "z.zip"), ".zip", new[] { data }, null, 1);
         Assert.Equal(Path.Combine(folder, "z.zip.parts", "z.zip.001"), first);
@@ -74,7 +67,7 @@ public class ArchiverTests
     [Fact]
     public void CreateRefusesBadRequestsAndLeavesNoTarget()
     {
-        string folder = NewFolder(); var sources = Sources(folder);
+        string folder = Temp.NewFolder(); var sources = Sources(folder);
         string taken = Path.Combine(folder, "taken.zip"); File.WriteAllText(taken, "mine");
         Assert.Throws<IOException>(() => Create(taken, ".zip", sources));
         Assert.Equal("mine", File.ReadAllText(taken));
@@ -99,7 +92,7 @@ public class ArchiverTests
     [Fact]
     public void ARunThatSevenZipRefusesCarriesItsReason()
     {
-        string folder = NewFolder(); var sources = Sources(folder);
+        string folder = Temp.NewFolder(); var sources = Sources(folder);
         var error = Assert.Throws<IOException>(() => Create(Path.Combine(folder, "x.rar"), ".rar", sources));
         Assert.Contains("Unsupported archive type", error.Message);
         Assert.False(File.Exists(Path.Combine(folder, "x.rar")));
@@ -129,7 +122,7 @@ public class ArchiverTests
         foreach (var bad in new[] { "AUX.log", "com1", "name.", "name ", "" })
             Assert.Throws<IOException>(() => SafePaths.CheckComponent(bad));
         SafePaths.CheckComponent("auxiliary.log");
-        string folder = NewFolder();
+        string folder = Temp.NewFolder();
         File.WriteAllText(Path.Combine(folder, "a.txt"), "");
         File.WriteAllText(Path.Combine(folder, "a (2).txt"), "");
         Directory.CreateDirectory(Path.Combine(folder, "out"));
@@ -142,7 +135,7 @@ public class ArchiverTests
     [Fact]
     public void EditRefusesOtherFormatsAndChangedArchives()
     {
-        string folder = NewFolder(); var sources = Sources(folder);
+        string folder = Temp.NewFolder(); var sources = Sources(folder);
         string tar = Create(Path.Combine(folder, "x.tar"), ".tar", sources), zip = Create(Path.Combine(folder, "x.zip"), ".zip", sources);
         var info = new FileInfo(zip);
         Assert.Throws<IOException>(() => ArchiveTools.Edit(tar, sources, new ArchiveEntry[0], new FileInfo(tar).Length, File.GetLastWriteTimeUtc(tar), CancellationToken.None, null));

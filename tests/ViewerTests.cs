@@ -7,17 +7,10 @@ using Xunit;
 
 public class ViewerTests
 {
-    static string NewFolder()
-    {
-        string path = Path.Combine(Path.GetTempPath(), "renrizo-test-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(path);
-        return path;
-    }
-
     [Fact]
     public void OpeningAPhotoListsItsFolderInNaturalOrderFromThatPhoto()
     {
-        string folder = NewFolder();
+        string folder = Temp.NewFolder();
         foreach (var name in new[] { "img10.jpg", "img2.jpg", "notes.txt" }) File.WriteAllText(Path.Combine(folder, name), "x");
         Directory.CreateDirectory(Path.Combine(folder, "sub.jpg"));
         using (var album = Album.Open(Path.Combine(folder, "img10.jpg")))
@@ -31,7 +24,7 @@ public class ViewerTests
     [Fact]
     public void OpeningAZipListsOnlyItsPhotosByEntryPathAndReadsThemUntilDisposed()
     {
-        string zip = Path.Combine(NewFolder(), "album.zip");
+        string zip = Path.Combine(Temp.NewFolder(), "album.zip");
         using (var archive = ZipFile.Open(zip, ZipArchiveMode.Create))
         {
             archive.CreateEntry("folder.jpg/");
@@ -48,7 +41,7 @@ public class ViewerTests
     [Fact]
     public void OpeningAMissingOrUnsupportedFileFails()
     {
-        string folder = NewFolder();
+        string folder = Temp.NewFolder();
         Assert.Throws<FileNotFoundException>(() => Album.Open(Path.Combine(folder, "gone.jpg")));
         File.WriteAllText(Path.Combine(folder, "notes.txt"), "x");
         Assert.Throws<InvalidDataException>(() => Album.Open(Path.Combine(folder, "notes.txt")));

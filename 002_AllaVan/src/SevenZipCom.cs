@@ -6,15 +6,15 @@ namespace AllaVan {
     /// These GUIDs and method orders must match the 7-Zip COM interfaces exactly; the vtable is
     /// bound by position, so reordering or removing a member breaks the calls.
     /// </summary>
-    [ComImport, Guid("23170F69-40C1-278A-0000-000300010000"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
-    internal interface ISequentialIn {
-        [PreserveSig] int Read(IntPtr data, uint size, IntPtr processed);
-    }
-
     [ComImport, Guid("23170F69-40C1-278A-0000-000300030000"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
     internal interface IArchiveInput : ISequentialIn {
         [PreserveSig] int Read(IntPtr data, uint size, IntPtr processed);
         [PreserveSig] int Seek(long offset, uint origin, IntPtr position);
+    }
+
+    [ComImport, Guid("23170F69-40C1-278A-0000-000300010000"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+    internal interface ISequentialIn {
+        [PreserveSig] int Read(IntPtr data, uint size, IntPtr processed);
     }
 
     [ComImport, Guid("23170F69-40C1-278A-0000-000300020000"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]

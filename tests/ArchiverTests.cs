@@ -86,6 +86,9 @@ public class ArchiverTests
             Assert.Throws<IOException>(() => create(target));
             Assert.False(File.Exists(target) || Directory.Exists(target + ".parts"));
         }
+        string tgz = Path.Combine(folder, "out.tar.gz");
+        Assert.Throws<IOException>(() => Create(tgz, ".tar.gz", sources, "secret"));
+        Assert.False(File.Exists(tgz));
         Assert.Empty(Directory.GetDirectories(folder, ".allavan-*"));
     }
 

@@ -269,7 +269,8 @@ internal static class Archives {
    string volumes=Path.Combine(work,"volumes"); if(volumeMiB>0) Directory.CreateDirectory(volumes);
    string output=Path.Combine(volumeMiB==0 ? work : volumes,Path.GetFileName(target));
    if(Formats.IsCompressedTar(output)) {
-    // Build the tarball first, then compress it.
+    // Build the tarball first, then compress it; neither step can take a password.
+    if(!string.IsNullOrEmpty(password)) throw new IOException(L.T("암호를 설정할 수 있는 형식은 ZIP과 7Z입니다."));
     string tarFile=Path.Combine(work,Formats.BaseName(output)+".tar");
     Run(new[] {"-ttar",tarFile,"@"+list},null,work,cancellation,null,"a");
     string method=extension==".tar.gz"?"-tgzip":extension==".tar.bz2"?"-tbzip2":"-txz";

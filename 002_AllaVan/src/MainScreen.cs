@@ -515,9 +515,11 @@ namespace AllaVan {
                     return ArchiveTools.Edit(path, files, removed, archiveLength, archiveTimestamp, token, progress);
                 });
                 // The edited archive is reopened to refresh the listing and the recorded length
-                // and write time. A failed reopen reports only in the status line.
+                // and write time. A failed reopen leaves its error in the status line, and the
+                // cleared length makes later work ask for the archive to be opened again.
+                archiveLength = -1;
                 await OpenArchive(path);
-                SetResult(Path.GetDirectoryName(path), L.P("편집 완료. 원본 백업 ", "Archive updated. Original backup ") + Path.GetFileName(backup));
+                if (archiveLength >= 0) SetResult(Path.GetDirectoryName(path), L.P("편집 완료. 원본 백업 ", "Archive updated. Original backup ") + Path.GetFileName(backup));
             } catch (PasswordNeeded) { Status(L.P("암호 압축 파일은 편집할 수 없습니다.", "Encrypted archives cannot be edited."), true);
             } catch (OperationCanceledException) { Status(L.P("편집을 취소했습니다.", "Editing cancelled."), false);
             } catch (Exception exception) { Status(exception.Message, true); }

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO.Compression;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
@@ -13,8 +12,6 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using Microsoft.Win32;
-using WpfApp = System.Windows.Application;
-using WpfBrush = System.Windows.Media.Brush;
 using WpfCursors = System.Windows.Input.Cursors;
 using WinDialog = System.Windows.Forms.FolderBrowserDialog;
 using WinResult = System.Windows.Forms.DialogResult;

@@ -1,17 +1,8 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.IO;
-using System.IO.Compression;
-using System.IO.Pipes;
-using System.Linq;
 using System.Runtime.InteropServices;
-using System.Security.Cryptography;
-using System.Security.Principal;
 using System.Threading;
-using System.Windows.Forms;
-using System.Xml.Serialization;
-using Microsoft.Win32;
 
 namespace AllaVan
 {

@@ -354,7 +354,6 @@ internal struct PropertyValue {
  /// </summary>
  internal DateTime? Timestamp { get { return Type==64 && Number>0 && Number<=2650467743999999999L ? (DateTime?)DateTime.FromFileTimeUtc(Number) : null; } }
 }
-internal static class VarType { internal const ushort Empty=0; }
 internal sealed class ArchiveEntry {
  internal uint Index; internal string Name; internal bool Directory,Encrypted,Special; internal long? Length; internal DateTime? Modified;
 }

@@ -109,7 +109,7 @@ namespace AllaVan
                 // recorded here; nothing here refuses to extract them.
                 bool special = (attributes & 0x400) != 0 || (type != 0 && type != 0x8000 && type != 0x4000)
                     || Get<bool>(i, SymLinkId, value => !string.IsNullOrEmpty(value.Text)) || Get<bool>(i, HardLinkId, value => !string.IsNullOrEmpty(value.Text))
-                    || Get<bool>(i, ReparseId, value => value.Type != VarType.Empty) || Get<bool>(i, AlternateId, value => value.Flag)
+                    || Get<bool>(i, ReparseId, value => (VarEnum)value.Type != VarEnum.VT_EMPTY) || Get<bool>(i, AlternateId, value => value.Flag)
                     || Get<bool>(i, AntiId, value => value.Flag);
                 // Pieces of a multi-volume set make the whole listing fail rather than returning
                 // partial entries.

@@ -347,12 +347,12 @@ internal struct PropertyValue {
  /// Type 19 is an unsigned 32-bit value, so it is read through uint to avoid sign extension; a
  /// negative type 21 value gives null.
  /// </summary>
- internal long? Integer { get { return Type==19 ? (uint)Number : Type==21&&Number>=0 ? Number : (long?)null; } }
+ internal long? Integer { get { return Type==19 ? (uint)Number : Type==21&&Number>=0 ? Number : null; } }
  /// <summary>
  /// Only positive FILETIME values up to the given upper limit are converted, so
  /// DateTime.FromFileTimeUtc is never given a value it would reject.
  /// </summary>
- internal DateTime? Timestamp { get { return Type==64 && Number>0 && Number<=2650467743999999999L ? (DateTime?)DateTime.FromFileTimeUtc(Number) : null; } }
+ internal DateTime? Timestamp { get { return Type==64 && Number>0 && Number<=2650467743999999999L ? DateTime.FromFileTimeUtc(Number) : null; } }
 }
 internal sealed class ArchiveEntry {
  internal uint Index; internal string Name; internal bool Directory,Encrypted,Special; internal long? Length; internal DateTime? Modified;

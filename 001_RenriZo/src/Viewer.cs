@@ -24,7 +24,7 @@ public class Viewer
     Album album;
     Photo pinned;
     BitmapSource pixels;
-    int quarter, revision, openRevision;
+    int angle, revision, openRevision;
     double zoom = 0;
     bool fullscreen, exporting, closing, loadingPhoto;
     WindowState priorState;
@@ -212,7 +212,7 @@ public class Viewer
         var item = Current;
         pixels = null;
         Preview.Source = null;
-        quarter = 0;
+        angle = 0;
         zoom = 0;
         Label("FileTitle").Text = item == null ? "" : item.Name;
         Label("ImageError").Text = item == null ? "" : Loc.T("불러오는 중…");
@@ -308,8 +308,8 @@ public class Viewer
         if (pixels == null) return;
         // Rotation always starts from the unrotated pixels at the total angle, so rotation steps
         // do not stack resampling.
-        quarter = (quarter + 90) % 360;
-        Preview.Source = Photo.Rotate(pixels, quarter);
+        angle = (angle + 90) % 360;
+        Preview.Source = Photo.Rotate(pixels, angle);
         SetZoom(zoom);
     }
 
@@ -425,7 +425,7 @@ public class Viewer
     {
         if (Current == null || exporting) return;
         StopPlay();
-        var options = new ExportDialog(Window, album.Photos, Current, quarter);
+        var options = new ExportDialog(Window, album.Photos, Current, angle);
         if (!options.Accept()) return;
         exporting = true;
         Window.IsEnabled = false;

@@ -60,7 +60,7 @@ namespace AllaVan {
                     var args=new List<string>{"-t"+ext.Substring(1)};if(update)args.Add("-up1q1r2x2y2z2w2");args.Add(edited);args.Add("@"+selection);
                     Archives.Run(args,null,work,token,progress,update?"a":"d");
                     using(var check=new ArchiveSession(edited,null,token))check.Test(progress);
-                    var stripped=Archives.ReadInternetMark(source);if(stripped!=null)Archives.WriteInternetMark(edited,stripped);
+                    var mark=Archives.ReadInternetMark(source);if(mark!=null)Archives.WriteInternetMark(edited,mark);
                     using(var after=new FileStream(source,FileMode.Open,FileAccess.Read,FileShare.Read|FileShare.Delete))using(var hash=SHA256.Create()){
                         // Rereads the start of the held handle and compares its hash with a fresh
                         // open, catching changes the size and time check missed.

@@ -155,7 +155,7 @@ internal sealed class ArchiveSession : IDisposable {
   // The chain is checked before the work folder is made and again just before results are moved
   // out.
   parent=Path.GetFullPath(parent); SafePaths.CheckExistingChain(parent);
-  string baseName=Formats.BaseName(Source), show=SafePaths.NextFolder(parent,baseName);
+  string baseName=Formats.BaseName(Source), destination=SafePaths.NextFolder(parent,baseName);
   if(entries.Count==0&&Entries.Count!=0) throw new IOException(L.T("풀 파일을 선택해 주세요."));
   var paths=new Dictionary<ArchiveEntry,string>(); var folders=new HashSet<string>(StringComparer.OrdinalIgnoreCase); var files=new HashSet<string>(StringComparer.OrdinalIgnoreCase);
   string work=Archives.WorkFolder(parent);
@@ -205,8 +205,8 @@ internal sealed class ArchiveSession : IDisposable {
    // No overwrite is allowed: if several extractions choose the same name at once,
    // the loser advances to the next number instead of merging into the first result.
    for(;;) {
-    try { Directory.Move(work,show); return show; }
-    catch(IOException) { string next=SafePaths.NextFolder(parent,baseName); if(next.Equals(show,StringComparison.OrdinalIgnoreCase)) throw; show=next; }
+    try { Directory.Move(work,destination); return destination; }
+    catch(IOException) { string next=SafePaths.NextFolder(parent,baseName); if(next.Equals(destination,StringComparison.OrdinalIgnoreCase)) throw; destination=next; }
    }
   } finally { Archives.CleanFolder(work); }
  }
@@ -247,8 +247,8 @@ internal static class Archives {
   target=Path.GetFullPath(target); string parent=Path.GetDirectoryName(target); SafePaths.CheckExistingChain(parent);
   // Split volumes go into a `.parts` folder beside the target. Reject an
   // existing file or folder with that exact name.
-  string outputForVolumeCheck=volumeMiB==0 ? target : target+".parts";
-  if(File.Exists(outputForVolumeCheck) || Directory.Exists(outputForVolumeCheck)) throw new IOException(L.T("같은 이름이 이미 있습니다. 저장할 이름을 바꿔 주세요."));
+  string destination=volumeMiB==0 ? target : target+".parts";
+  if(File.Exists(destination) || Directory.Exists(destination)) throw new IOException(L.T("같은 이름이 이미 있습니다. 저장할 이름을 바꿔 주세요."));
   if(source.Count==0) throw new IOException(L.T("압축할 파일이나 폴더를 추가해 주세요."));
   var tops=new Dictionary<string,string>(StringComparer.OrdinalIgnoreCase);
   foreach(string raw in source) {
@@ -289,8 +289,8 @@ internal static class Archives {
    if(volumeMiB==0) { File.Move(output,target); return target; }
    // Only the whole volumes folder is moved, after checking that the first volume exists, and the
    // caller gets the ".001" path.
-   if(!File.Exists(output+".001")) throw new IOException(L.P("첫 분할 파일을 찾을 수 없습니다.","The first volume is missing.")); Directory.Move(volumes,outputForVolumeCheck);
-   return Path.Combine(outputForVolumeCheck,Path.GetFileName(target)+".001");
+   if(!File.Exists(output+".001")) throw new IOException(L.P("첫 분할 파일을 찾을 수 없습니다.","The first volume is missing.")); Directory.Move(volumes,destination);
+   return Path.Combine(destination,Path.GetFileName(target)+".001");
   } finally { CleanFolder(work); }
  }
  private static void CheckSourceTree(string root,CancellationToken cancellation) {
@@ -308,7 +308,7 @@ internal static class Archives {
   var argv=new[] {command,"-y","-bd","-bb0","-sccUTF-8","-scsUTF-8","-spd","-snl","-snh"};
   var info=new ProcessStartInfo(SevenZip.ConsolePath,string.Join(" ",argv.Concat(options).Select(Quote))) { UseShellExecute=false,CreateNoWindow=true,WorkingDirectory=directory,RedirectStandardInput=true,RedirectStandardOutput=true,RedirectStandardError=true,StandardOutputEncoding=Encoding.UTF8,StandardErrorEncoding=Encoding.UTF8 };
   if(progress!=null) progress(-1);
-  Task<string> output,error; StreamWriter writer; string data,bad;
+  Task<string> output,error; StreamWriter writer; string outputText,errorText;
   using(Process process=Process.Start(info)) {
    Action stop=() => { try { if(!process.HasExited) process.Kill(); } catch(InvalidOperationException) { } catch(Win32Exception) { } };
    using(cancellation.Register(stop)) {
@@ -320,9 +320,9 @@ internal static class Archives {
     using(writer=new StreamWriter(process.StandardInput.BaseStream,new UTF8Encoding(false))) { if(!string.IsNullOrEmpty(password)) writer.WriteLine(password); }
     // Cancellation is checked before the exit code, so a process killed by the registered stop
     // reports cancellation rather than a creation failure.
-    process.WaitForExit(); cancellation.ThrowIfCancellationRequested(); data=output.GetAwaiter().GetResult();bad=error.GetAwaiter().GetResult().Trim();
+    process.WaitForExit(); cancellation.ThrowIfCancellationRequested(); outputText=output.GetAwaiter().GetResult();errorText=error.GetAwaiter().GetResult().Trim();
     // Only the last 700 characters of the reason are kept, where the final error usually appears.
-    if(process.ExitCode!=0) { string reason=string.IsNullOrWhiteSpace(bad) ? data.Trim() : bad; if(reason.Length>700) reason=reason.Substring(reason.Length-700); throw new IOException(L.T("압축 파일을 만들 수 없습니다.")+Environment.NewLine+reason); }
+    if(process.ExitCode!=0) { string reason=string.IsNullOrWhiteSpace(errorText) ? outputText.Trim() : errorText; if(reason.Length>700) reason=reason.Substring(reason.Length-700); throw new IOException(L.T("압축 파일을 만들 수 없습니다.")+Environment.NewLine+reason); }
    }
   }
  }

@@ -24,7 +24,7 @@ namespace AllaVan {
             zone=null;
             // CreateNew fails if the target already exists rather than overwriting it.
             using(var output=File.Open(target,FileMode.CreateNew,FileAccess.Write)){
-                var buffer=new byte[256*1024]; long total=new FileInfo(first).Length;
+                var buffer=new byte[256*1024]; long volumeSize=new FileInfo(first).Length;
                 // Numbering must run 1..Count without gaps; a missing number throws instead of
                 // joining out of order.
                 for(int index=1;index<=items.Count;index++){
@@ -33,7 +33,7 @@ namespace AllaVan {
                     using(var input=File.OpenRead(current)){
                         // Every volume except the last must match the size of the first; the last
                         // may be shorter but not empty.
-                        if(input.Length==0||(index<items.Count&&input.Length!=total))throw new IOException(L.P("분할 파일 크기가 올바르지 않습니다.","A volume has an unexpected size."));
+                        if(input.Length==0||(index<items.Count&&input.Length!=volumeSize))throw new IOException(L.P("분할 파일 크기가 올바르지 않습니다.","A volume has an unexpected size."));
                         int read;while((read=input.Read(buffer,0,buffer.Length))>0){token.ThrowIfCancellationRequested();output.Write(buffer,0,read);}
                     }
                 }
